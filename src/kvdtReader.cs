@@ -1,0 +1,565 @@
+using System;
+using System.Windows.Forms;
+using System.Text;
+using System.IO;
+
+namespace KVDT
+{
+	internal class kvdtReader
+	{
+		private string strName, strVorname, strGebDatum;
+		private int rowCounter = 0;
+		private int patCounter = 1;
+		public string strFieldList = "";
+		public long lNameCount = 0;
+		private Praxis praxis = new Praxis();
+        private System.Collections.ArrayList alBSnr = new System.Collections.ArrayList();
+
+		public kvdtReader()
+		{
+			rowCounter = 0;
+			strFieldList = "3100;3101;3102;3104;3105;"+
+				"3201;3202;3205;3207;3209;"+
+				"4243;"+
+				"3301;3302;";
+		}
+		public bool GetKVDT(string txtFileName, ref string text)
+		{	
+			string fileText = txtFileName;
+			if (!fileText.ToUpper().EndsWith("CON") &&
+				!fileText.ToUpper().EndsWith("ANO")) return false;
+            FileStream fin = File.OpenRead(fileText);
+            StreamReader r;
+            if (!(new FileInfo(fileText)).Name.ToUpper().StartsWith("X"))
+                r = new StreamReader(fin, Encoding.Default);
+            else
+                r = new StreamReader(fin, Encoding.GetEncoding(850));
+
+            string strContent = "", strTag = "", sLine = "";
+            int iLen = 0;
+            bool bDone = false;
+            while (!bDone && ReadNextRecord2(r, ref strContent, ref strTag, ref iLen, ref sLine))
+            {
+                switch (strContent)
+                {
+                    case "9102":
+                        praxis.strKV = strTag;
+                        break;
+                    case "9204":
+                        praxis.strQuartal = strTag.Substring(0, 1);
+                        praxis.strJahr = strTag.Substring(1);
+                        bDone = true;
+                        break;
+                    case "0201":
+                        praxis.strKVNR = strTag;
+                        break;
+                    case "0203":
+                        praxis.strName = strTag;
+                        break;
+                    case "3101":
+                        bDone = true;
+                        break;
+                }
+            }
+            r.Close();
+            fin.Close();
+            text = praxis.strJahr+"/"+praxis.strQuartal+"_"+praxis.strKVNR+" "+praxis.strName;
+            return true;
+		}
+
+		private bool ReadNextRecord2(StreamReader s, ref string strTag, ref string strContent, 
+			ref int length, ref string line)
+		{
+			rowCounter++;
+			try
+			{
+				if (s.Peek() > -1)
+				{
+					string sLine = s.ReadLine();
+					line = sLine;
+					length = sLine.Length+2;
+					strTag = sLine.Substring(3, 4);
+					try
+					{
+						strContent = sLine.Substring(7);
+					}
+					catch{}
+				}
+				else
+					return false;
+			}
+			catch
+			{
+			}
+			return true;
+		}
+
+		public int InitKVDT(string txtFileName, kvdtPseudonymizer parent)
+		{
+			int numLines = 0;
+			rowCounter = 0;
+			string fileText = txtFileName;
+			if (!fileText.ToUpper().EndsWith("CON") &&
+				!fileText.ToUpper().EndsWith("ANN")) return 0;
+
+            FileStream fin = File.OpenRead(fileText);
+            FileInfo fi = new FileInfo(fileText);
+
+            StreamReader r = new StreamReader(fin, Encoding.Default);
+            StreamReader r2;
+            if(!fi.Name.ToUpper().StartsWith("X"))
+                r2 = new StreamReader(fin, Encoding.Default);
+            else
+                r2 = new StreamReader(fin, Encoding.GetEncoding(850));
+			StreamWriter w = new StreamWriter(fileText+".ano");
+
+			string strContent = "", strTag = "", sLine;
+			int iLen = 0;
+			strGebDatum = strVorname = strName = "";
+			sLine = "";
+			while (ReadNextRecord2(r2, ref strContent, ref strTag, ref iLen, ref sLine))
+			{
+				AnonymField(strContent, ref strTag); // change content
+				string text;
+				text = WriteField(w, strContent, strTag);
+				if (text != "")
+				{
+					numLines++;
+					parent.AddText(text);
+				}
+			}
+			r2.Close();
+			r.Close();
+			w.Close();
+			return numLines;
+		}
+
+		private bool AnonymField(string strField, ref string strContent)
+		{
+			if(strFieldList.IndexOf(strField)>=0)
+			{
+				switch(strField)
+				{
+					case "3101":
+					case "3201":
+					case "3301":
+					{
+						strName = strContent;
+						strContent = patCounter.ToString("00000");
+					break;
+				}
+				case "3102":
+				case "3202":
+				case "3302":
+				{
+					strContent = patCounter.ToString("00000");
+					strVorname = strContent;
+					break;
+				}
+				case "3103":
+				case "3303":
+				case "3203":
+				{
+					strGebDatum = strContent;
+					break;
+				}
+				case "3106":
+					break;
+				default:
+				{
+					strContent = "";
+					break;
+				}
+			}
+			return true;
+		}
+		else
+		{
+			switch(strField)
+			{
+					// for firstname + lastname + birthday
+				case "3103":
+				{
+					strGebDatum = strContent;
+					break;
+				}
+			}
+			return false;
+		}
+	}
+
+	private string WriteField(StreamWriter w, string strField, string strContent)
+	{
+		string strRet = "";
+		switch(strField)
+		{
+			case "9102":
+				praxis.strKV = strContent;
+				break;
+			case "9204":
+				praxis.strQuartal = strContent.Substring(0,1);
+				praxis.strJahr = strContent.Substring(1);
+				break;
+			case "0103":
+				praxis.strSoftware = strContent;
+				break;
+			case "0202":
+				praxis.strPraxisArt = strContent;
+				break;
+			case "0205":
+				praxis.strStrasse = strContent;
+				break;
+			case "0215":
+				praxis.strPLZ = strContent;
+				break;
+			case "0216":
+				praxis.strOrt = strContent;
+				break;
+			case "0203":
+				praxis.strName = strContent;
+				break;
+			case "0201":
+				praxis.strKVNR = strContent;
+				try
+				{
+					praxis.strHPG = strContent.Substring(2,2);
+				}
+				catch
+				{
+					return strField+strContent;
+				}
+				break;
+			case "3303":
+			case "3103":
+			{
+				strRet = strName+", "+strVorname+" *"+strGebDatum+"=";
+				string strNameForEncoding = strName+strVorname+strGebDatum;
+
+                byte[] ebSerializer = Encoding.UTF7.GetBytes(strNameForEncoding);
+				w.WriteLine("0003000"+Convert.ToBase64String(ebSerializer));
+				strRet += Convert.ToBase64String(ebSerializer);
+				strGebDatum = strName = strVorname = "";
+				patCounter ++;
+				return strField+strContent;
+			}
+			case "3673":
+				w.WriteLine("0003673"+strContent);
+				break;
+			case "3674":
+				w.WriteLine("0003674"+strContent);
+				break;
+			case "3675":
+				w.WriteLine("0003675"+strContent);
+				break;
+			case "9901":
+				break;
+			case "5001":
+				if (strContent == "1N")
+					strContent = "1";
+				w.WriteLine("000"+strField+strContent);
+				break;
+			case "5023":
+			case "5020":
+			case "5021":
+			case "5039":
+				break;
+			default:
+				w.WriteLine("000"+strField+strContent);
+				break;
+		}
+		return strRet;
+	}
+
+		private void WriteField2(string strField, string strContent)
+		{
+			switch(strField)
+			{
+				case "9102":
+					praxis.strKV = strContent;
+					break;
+				case "9204":
+					praxis.strQuartal = strContent.Substring(0,1);
+					praxis.strJahr = strContent.Substring(1);
+					break;
+				case "0201":
+					praxis.strKVNR = strContent;
+					try
+					{
+						praxis.strHPG = strContent.Substring(2,2);
+					}
+					catch{}
+					break;
+			}
+		}
+
+		public bool GetPrivat(string txtFileName, ref string text)
+		{
+			StreamReader r = new StreamReader(File.OpenRead(txtFileName), Encoding.Default);
+			Char[] line = new Char[128];
+			int len = r.ReadBlock(line, 0, 128);
+			rowCounter = 0;
+			UTF8Encoding sender = new UTF8Encoding();
+			String derStr;
+			string sLine;
+			string strJahr, strGebJahr, strQ;
+			DateTime dt, dtVon = DateTime.Now, dtBis = new DateTime(1999,1,1);
+			while (len > 0)
+			{
+				derStr = sender.GetString(sender.GetBytes(line));
+				sLine = derStr.Substring(12, 3);
+				switch(sLine)
+				{
+					case "000":
+						text = "Privat für "+derStr.Substring(0,6);
+						break;
+					case "700":
+						strJahr = derStr.Substring(15, 6);
+						dt =Convert.ToDateTime(strJahr.Substring(0, 2)+"."+
+							strJahr.Substring(2, 2)+"."+
+							strJahr.Substring(4));
+						if (dt > dtBis)
+							dtBis = dt;
+						if (dt < dtVon)
+						{
+							dtVon = dt;
+						}
+						break;
+				}
+				line.Initialize();
+				while (r.Peek() == 13 || r.Peek() == 10)
+					r.ReadBlock(line, 0, 1);
+				len = r.ReadBlock(line, 0, 128);
+			}
+			r.Close();
+			strQ = text;
+			strGebJahr = strQ+" vom "+dtVon.ToString("dd.MM.yy")+"-"+
+				dtBis.ToString("dd.MM.yy");
+			text = strGebJahr;
+			return true;
+		}
+
+		public int InitPrivat(string txtFileName, kvdtPseudonymizer parent)
+		{
+			int numLines = 0;
+			rowCounter = 0;
+			string fileText = txtFileName;
+			StreamReader r = new StreamReader(File.OpenRead(fileText), Encoding.Default);
+			StreamWriter w = new StreamWriter(fileText+".ano");
+			Char[] line = new Char[128];
+			int len = r.ReadBlock(line, 0, 128);
+			UTF8Encoding sender = new UTF8Encoding();
+			String derStr;
+			int i;
+			string sLine;
+			while (len > 0)
+			{
+				derStr = sender.GetString(sender.GetBytes(line));
+				sLine = derStr.Substring(12, 3);
+				switch(sLine)
+				{
+					case "200":
+						parent.AddText(derStr.Substring(23, 101));
+						for (i = 23; i < 101; i++)
+						{
+							line[i] = ' ';
+						}
+						w.Write(line, 0, 128);
+						numLines++;
+						break;
+					default:
+						w.Write(line, 0, 128);
+						break;
+				}
+				line.Initialize();
+				while (r.Peek() == 13 || r.Peek() == 10)
+					// LF,CR wegwerfen
+					r.ReadBlock(line, 0, 1);
+				len = r.ReadBlock(line, 0, 128);
+			} // while
+			r.Close();
+			w.Close();
+			return numLines;
+		} // InitPrivat
+
+		public int BSNRListe(string txtFileName, kvdtPseudonymizer parent)
+		{
+            alBSnr.Clear();
+
+			int numLines = 0;
+			rowCounter = 0;
+			string fileText = txtFileName;
+			if (!fileText.ToUpper().EndsWith("CON") &&
+				!fileText.ToUpper().EndsWith("ANN")) return 0;
+            FileStream fin = File.OpenRead(fileText);
+            FileInfo fi = new FileInfo(fileText);
+
+            StreamReader r = new StreamReader(fin, Encoding.Default);
+            StreamReader r2;
+            if(!fi.Name.ToUpper().StartsWith("X"))
+                r2 = new StreamReader(fin, Encoding.Default);
+            else
+                r2 = new StreamReader(fin, Encoding.GetEncoding(850));
+			string strContent = "", strTag = "", sLine;
+			int iLen = 0;
+			strGebDatum = strVorname = strName = "";
+			sLine = "";
+            while (ReadNextRecord2(r2, ref strContent, ref strTag, ref iLen, ref sLine))
+            {
+                if (strContent == "0212")
+                {
+                    if (!alBSnr.Contains(strTag))
+                        alBSnr.Add(strTag);
+                }
+                if (strTag == "adt0") break;
+            }
+			r2.Close();
+			r.Close();
+			return numLines;
+		}
+
+		public int SplitKVDTForBSNR(string txtFileName, kvdtPseudonymizer parent, string strBSNR)
+		{
+			int numLines = 0;
+			rowCounter = 0;
+			string fileText = txtFileName;
+			if (!fileText.ToUpper().EndsWith("CON") &&
+				!fileText.ToUpper().EndsWith("ANN")) return 0;
+
+            FileStream fin = System.IO.File.OpenRead(fileText);
+            FileInfo fi = new FileInfo(fileText);
+
+            Encoding encLaptop = Encoding.GetEncoding("iso-8859-15");
+
+            StreamReader r = new StreamReader(fin, encLaptop);
+            StreamReader r2;
+            if (!fi.Name.ToUpper().StartsWith("X"))
+                r2 = new StreamReader(fin, Encoding.Default);
+            else
+                r2 = new StreamReader(fin, encLaptop);
+
+			StreamWriter w = new StreamWriter(fileText+"_"+strBSNR+".con",false,encLaptop);
+			string strContent = "", strTag = "", sLine;
+			int iLen = 0;
+			strGebDatum = strVorname = strName = "";
+			bool bStart = false, bScheinFound = false, bScheinGood = true, bScheinWritten = false;
+			System.Collections.ArrayList alPat = new System.Collections.ArrayList();
+			System.Collections.ArrayList alAbr = new System.Collections.ArrayList();
+			System.Collections.ArrayList alLab = new System.Collections.ArrayList();
+			System.Collections.ArrayList alBer = new System.Collections.ArrayList();
+			sLine = "";
+            while (ReadNextRecord2(r2, ref strContent, ref strTag, ref iLen, ref sLine))
+            {
+                if (sLine.Trim() == "")
+                    continue;
+                if (strContent == "8000")
+                {
+                    numLines++;
+                    if (bScheinGood)
+                    {
+                        foreach (string s in alPat)
+                        {
+                            w.WriteLine(s);
+                        }
+                        alPat.Clear();
+                    }
+                    else
+                    {
+                        if (alBer.Count > 0 && bScheinFound)
+                        {
+                            foreach (string s in alBer)
+                                alAbr.Add(s);
+                            bScheinWritten = true;
+                        }
+                        alBer.Clear();
+                        foreach (string s in alLab)
+                            alAbr.Add(s);
+                        alLab.Clear();
+                        if (bScheinWritten)
+                        {
+                            foreach (string s in alAbr)
+                            {
+                                w.WriteLine(s);
+                            }
+                        }
+                        alAbr.Clear();
+                    }
+                }
+                if (strContent == "8000")
+                {
+                    if (!strTag.StartsWith("0"))
+                        bScheinGood = true;
+                    else
+                    {
+                        bScheinGood = false;
+                        bScheinWritten = false;
+                    }
+                }
+                if (bScheinGood)
+                {
+                    alPat.Add(sLine);
+                }
+                else
+                {
+                    if (strContent.StartsWith("8000") || strContent.StartsWith("30") || strContent.StartsWith("31") || strContent.StartsWith("4"))
+                    {
+                        alAbr.Add(sLine);
+                    }
+                    if (strContent.StartsWith("6") || strContent.StartsWith("36"))
+                    {
+                        if (alBer.Count > 0 && bScheinFound)
+                        {
+                            foreach (string s in alBer)
+                                alAbr.Add(s);
+                            bScheinWritten = true;
+                        }
+                        alBer.Clear();
+                        alLab.Add(sLine);
+                    }
+                    if (strContent.StartsWith("5"))
+                    {
+                        if (strContent == "5000")
+                        {
+                            if (bScheinFound && alBer.Count > 0)
+                            {
+                                foreach (string s in alBer)
+                                    alAbr.Add(s);
+                                bScheinWritten = true;
+                            }
+                            alBer.Clear();
+                        }
+                        alBer.Add(sLine);
+                        if (strContent == "5099")
+                        {
+                            // Schein mit BSNR gefunden
+                            if (strTag != strBSNR)
+                            {
+                                bScheinFound = false;
+                            }
+                            else
+                            {
+                                bScheinFound = true;
+                            }
+                        }
+                    }
+                }
+            }
+			r2.Close();
+			r.Close();
+			w.Close();
+			return numLines;
+		}
+
+        public int SplitKVDT(string txtFileName, kvdtPseudonymizer parent)
+        {
+            int numLines = 0;
+            alBSnr.Clear();
+            BSNRListe(txtFileName, parent);
+            foreach (string s in alBSnr)
+            {
+                numLines += this.SplitKVDTForBSNR(txtFileName, parent, s);
+            }
+            return numLines;
+
+		}
+	}
+}
