@@ -97,9 +97,9 @@ namespace KVDT
             BuildStepperStrip();
             BuildTopBar();
             BuildFooter();
-            // Docking runs in reverse order of adding, so Fill has to be added last to take only
-            // the space the top and bottom bands leave over.
-            BuildContent();       // must come last – fills the remaining space between strip and footer
+            // Docking runs in reverse order of adding, so the Fill panel is brought to the front
+            // in BuildContent: docked last, it takes only the space the bands leave over.
+            BuildContent();       // fills the remaining space between strip and footer
             ResumeLayout(false);
             PerformLayout();
             // Sets the card size at once from the finished layout; Load calls it again once the
@@ -321,6 +321,7 @@ namespace KVDT
 
             _contentPanel.Controls.Add(_card);
             Controls.Add(_contentPanel);
+            _contentPanel.BringToFront();
 
             // Reposition the card on resize and once on first layout pass
             _contentPanel.Resize += (_, __) => PositionCard();
@@ -1029,8 +1030,8 @@ namespace KVDT
                                              SearchState state, CancellationToken token)
         {
             // Throws OperationCanceledException up through every recursion level; the catches in
-            // this method only take UnauthorizedAccessException, PathTooLongException and a
-            // general Exception.
+            // this method take UnauthorizedAccessException, PathTooLongException and every other
+            // exception but a cancellation.
             token.ThrowIfCancellationRequested();
 
             try
@@ -1085,7 +1086,7 @@ namespace KVDT
                 }
             }
             catch (UnauthorizedAccessException) { /* Skip inaccessible directory */ }
-            catch (Exception) { /* Skip other errors */ }
+            catch (Exception ex) when (!(ex is OperationCanceledException)) { /* Skip other errors */ }
         }
 
         private void PopulateGrid(List<ConFileItem> files)
