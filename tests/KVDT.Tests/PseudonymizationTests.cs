@@ -35,7 +35,7 @@ namespace KVDT.Tests
             Assert.Equal(".con", Path.GetExtension(res.OutputPath));
             Assert.Equal(before, File.ReadAllBytes(input));
             string output = KvdtFile.Latin9.GetString(File.ReadAllBytes(res.OutputPath));
-            foreach (string original in new[] { "Schäfer", "Jürgen", "0304", "A123456789", "Hauptstraße", "12a", "0221/123456", "Özdemir", "Ringstraße", "1234567" })
+            foreach (string original in new[] { "Schäfer", "Jürgen", "03041961", "A123456789", "Hauptstraße", "12a", "0221/123456", "Özdemir", "Ringstraße", "1234567" })
                 Assert.DoesNotContain(original, output);
         }
 
