@@ -106,6 +106,7 @@ namespace KVDT
 			p.strSoftware = strSoftware;
 			p.strTel = strTel;
 			p.strFax = strFax;
+			p.hasLK = hasLK;
 			p.strPraxisArt = strPraxisArt;
 			p.intAufschlag = intAufschlag;
 			p.strKVNR = strKVNR;

@@ -90,6 +90,7 @@ namespace KVDT
 			}
 			catch
 			{
+				strTag = strContent = "";
 			}
 			return true;
 		}
@@ -111,7 +112,7 @@ namespace KVDT
                 r2 = new StreamReader(fin, Encoding.Default);
             else
                 r2 = new StreamReader(fin, Encoding.GetEncoding(850));
-			StreamWriter w = new StreamWriter(fileText+".ano");
+			StreamWriter w = new StreamWriter(fileText+".ano", false, r2.CurrentEncoding);
 
 			string strContent = "", strTag = "", sLine;
 			int iLen = 0;
@@ -152,8 +153,8 @@ namespace KVDT
 				case "3202":
 				case "3302":
 				{
-					strContent = patCounter.ToString("00000");
 					strVorname = strContent;
+					strContent = patCounter.ToString("00000");
 					break;
 				}
 				case "3103":
@@ -179,6 +180,8 @@ namespace KVDT
 			{
 					// for firstname + lastname + birthday
 				case "3103":
+				case "3203":
+				case "3303":
 				{
 					strGebDatum = strContent;
 					break;
@@ -235,12 +238,12 @@ namespace KVDT
 				strRet = strName+", "+strVorname+" *"+strGebDatum+"=";
 				string strNameForEncoding = strName+strVorname+strGebDatum;
 
-                byte[] ebSerializer = Encoding.UTF7.GetBytes(strNameForEncoding);
+                byte[] ebSerializer = System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF7.GetBytes(strNameForEncoding));
 				w.WriteLine("0003000"+Convert.ToBase64String(ebSerializer));
 				strRet += Convert.ToBase64String(ebSerializer);
 				strGebDatum = strName = strVorname = "";
 				patCounter ++;
-				return strField+strContent;
+				return strRet;
 			}
 			case "3673":
 				w.WriteLine("0003673"+strContent);
@@ -344,7 +347,7 @@ namespace KVDT
 			rowCounter = 0;
 			string fileText = txtFileName;
 			StreamReader r = new StreamReader(File.OpenRead(fileText), Encoding.Default);
-			StreamWriter w = new StreamWriter(fileText+".ano");
+			StreamWriter w = new StreamWriter(fileText+".ano", false, r.CurrentEncoding);
 			Char[] line = new Char[128];
 			int len = r.ReadBlock(line, 0, 128);
 			UTF8Encoding sender = new UTF8Encoding();
@@ -363,11 +366,11 @@ namespace KVDT
 						{
 							line[i] = ' ';
 						}
-						w.Write(line, 0, 128);
+						w.Write(line, 0, len);
 						numLines++;
 						break;
 					default:
-						w.Write(line, 0, 128);
+						w.Write(line, 0, len);
 						break;
 				}
 				line.Initialize();
@@ -543,6 +546,9 @@ namespace KVDT
                     }
                 }
             }
+            // The trailer group after the last 8000 record is written as at each 8000 above.
+            foreach (string s in alPat)
+                w.WriteLine(s);
 			r2.Close();
 			r.Close();
 			w.Close();
