@@ -35,26 +35,26 @@ namespace KVDT
             else
                 r = new StreamReader(fin, Encoding.GetEncoding(850));
 
-            string strContent = "", strTag = "", sLine = "";
+            string strField = "", strContent = "", sLine = "";
             int iLen = 0;
             bool bDone = false;
-            while (!bDone && ReadNextRecord2(r, ref strContent, ref strTag, ref iLen, ref sLine))
+            while (!bDone && ReadNextRecord2(r, ref strField, ref strContent, ref iLen, ref sLine))
             {
-                switch (strContent)
+                switch (strField)
                 {
                     case "9102":
-                        praxis.strKV = strTag;
+                        praxis.strKV = strContent;
                         break;
                     case "9204":
-                        praxis.strQuartal = strTag.Substring(0, 1);
-                        praxis.strJahr = strTag.Substring(1);
+                        praxis.strQuartal = strContent.Substring(0, 1);
+                        praxis.strJahr = strContent.Substring(1);
                         bDone = true;
                         break;
                     case "0201":
-                        praxis.strKVNR = strTag;
+                        praxis.strKVNR = strContent;
                         break;
                     case "0203":
-                        praxis.strName = strTag;
+                        praxis.strName = strContent;
                         break;
                     case "3101":
                         bDone = true;
@@ -67,7 +67,7 @@ namespace KVDT
             return true;
 		}
 
-		private bool ReadNextRecord2(StreamReader s, ref string strTag, ref string strContent, 
+		private bool ReadNextRecord2(StreamReader s, ref string strField, ref string strContent, 
 			ref int length, ref string line)
 		{
 			rowCounter++;
@@ -78,7 +78,7 @@ namespace KVDT
 					string sLine = s.ReadLine();
 					line = sLine;
 					length = sLine.Length+2;
-					strTag = sLine.Substring(3, 4);
+					strField = sLine.Substring(3, 4);
 					try
 					{
 						strContent = sLine.Substring(7);
@@ -90,7 +90,7 @@ namespace KVDT
 			}
 			catch
 			{
-				strTag = strContent = "";
+				strField = strContent = "";
 			}
 			return true;
 		}
@@ -114,15 +114,15 @@ namespace KVDT
                 r2 = new StreamReader(fin, Encoding.GetEncoding(850));
 			StreamWriter w = new StreamWriter(fileText+".ano", false, r2.CurrentEncoding);
 
-			string strContent = "", strTag = "", sLine;
+			string strField = "", strContent = "", sLine;
 			int iLen = 0;
 			strGebDatum = strVorname = strName = "";
 			sLine = "";
-			while (ReadNextRecord2(r2, ref strContent, ref strTag, ref iLen, ref sLine))
+			while (ReadNextRecord2(r2, ref strField, ref strContent, ref iLen, ref sLine))
 			{
-				AnonymField(strContent, ref strTag); // change content
+				AnonymField(strField, ref strContent); // change content
 				string text;
-				text = WriteField(w, strContent, strTag);
+				text = WriteField(w, strField, strContent);
 				if (text != "")
 				{
 					numLines++;
@@ -402,18 +402,18 @@ namespace KVDT
                 r2 = new StreamReader(fin, Encoding.Default);
             else
                 r2 = new StreamReader(fin, Encoding.GetEncoding(850));
-			string strContent = "", strTag = "", sLine;
+			string strField = "", strContent = "", sLine;
 			int iLen = 0;
 			strGebDatum = strVorname = strName = "";
 			sLine = "";
-            while (ReadNextRecord2(r2, ref strContent, ref strTag, ref iLen, ref sLine))
+            while (ReadNextRecord2(r2, ref strField, ref strContent, ref iLen, ref sLine))
             {
-                if (strContent == "0212")
+                if (strField == "0212")
                 {
-                    if (!alBSnr.Contains(strTag))
-                        alBSnr.Add(strTag);
+                    if (!alBSnr.Contains(strContent))
+                        alBSnr.Add(strContent);
                 }
-                if (strTag == "adt0") break;
+                if (strContent == "adt0") break;
             }
 			r2.Close();
 			r.Close();
@@ -441,7 +441,7 @@ namespace KVDT
                 r2 = new StreamReader(fin, encLaptop);
 
 			StreamWriter w = new StreamWriter(fileText+"_"+strBSNR+".con",false,encLaptop);
-			string strContent = "", strTag = "", sLine;
+			string strField = "", strContent = "", sLine;
 			int iLen = 0;
 			strGebDatum = strVorname = strName = "";
 			bool bStart = false, bScheinFound = false, bScheinGood = true, bScheinWritten = false;
@@ -450,11 +450,11 @@ namespace KVDT
 			System.Collections.ArrayList alLab = new System.Collections.ArrayList();
 			System.Collections.ArrayList alBer = new System.Collections.ArrayList();
 			sLine = "";
-            while (ReadNextRecord2(r2, ref strContent, ref strTag, ref iLen, ref sLine))
+            while (ReadNextRecord2(r2, ref strField, ref strContent, ref iLen, ref sLine))
             {
                 if (sLine.Trim() == "")
                     continue;
-                if (strContent == "8000")
+                if (strField == "8000")
                 {
                     numLines++;
                     if (bScheinGood)
@@ -487,9 +487,9 @@ namespace KVDT
                         alAbr.Clear();
                     }
                 }
-                if (strContent == "8000")
+                if (strField == "8000")
                 {
-                    if (!strTag.StartsWith("0"))
+                    if (!strContent.StartsWith("0"))
                         bScheinGood = true;
                     else
                     {
@@ -503,11 +503,11 @@ namespace KVDT
                 }
                 else
                 {
-                    if (strContent.StartsWith("8000") || strContent.StartsWith("30") || strContent.StartsWith("31") || strContent.StartsWith("4"))
+                    if (strField.StartsWith("8000") || strField.StartsWith("30") || strField.StartsWith("31") || strField.StartsWith("4"))
                     {
                         alAbr.Add(sLine);
                     }
-                    if (strContent.StartsWith("6") || strContent.StartsWith("36"))
+                    if (strField.StartsWith("6") || strField.StartsWith("36"))
                     {
                         if (alBer.Count > 0 && bScheinFound)
                         {
@@ -518,9 +518,9 @@ namespace KVDT
                         alBer.Clear();
                         alLab.Add(sLine);
                     }
-                    if (strContent.StartsWith("5"))
+                    if (strField.StartsWith("5"))
                     {
-                        if (strContent == "5000")
+                        if (strField == "5000")
                         {
                             if (bScheinFound && alBer.Count > 0)
                             {
@@ -531,10 +531,10 @@ namespace KVDT
                             alBer.Clear();
                         }
                         alBer.Add(sLine);
-                        if (strContent == "5099")
+                        if (strField == "5099")
                         {
                             // Schein mit BSNR gefunden
-                            if (strTag != strBSNR)
+                            if (strContent != strBSNR)
                             {
                                 bScheinFound = false;
                             }
