@@ -38,7 +38,7 @@ namespace KVDT
             string strField = "", strContent = "", sLine = "";
             int iLen = 0;
             bool bDone = false;
-            while (!bDone && ReadNextRecord2(r, ref strField, ref strContent, ref iLen, ref sLine))
+            while (!bDone && ReadNextRecord(r, ref strField, ref strContent, ref iLen, ref sLine))
             {
                 switch (strField)
                 {
@@ -67,7 +67,7 @@ namespace KVDT
             return true;
 		}
 
-		private bool ReadNextRecord2(StreamReader s, ref string strField, ref string strContent, 
+		private bool ReadNextRecord(StreamReader s, ref string strField, ref string strContent, 
 			ref int length, ref string line)
 		{
 			rowCounter++;
@@ -118,7 +118,7 @@ namespace KVDT
 			int iLen = 0;
 			strGebDatum = strVorname = strName = "";
 			sLine = "";
-			while (ReadNextRecord2(r2, ref strField, ref strContent, ref iLen, ref sLine))
+			while (ReadNextRecord(r2, ref strField, ref strContent, ref iLen, ref sLine))
 			{
 				AnonymField(strField, ref strContent); // change content
 				string text;
@@ -238,9 +238,9 @@ namespace KVDT
 				strRet = strName+", "+strVorname+" *"+strGebDatum+"=";
 				string strNameForEncoding = strName+strVorname+strGebDatum;
 
-                byte[] ebSerializer = System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF7.GetBytes(strNameForEncoding));
-				w.WriteLine("0003000"+Convert.ToBase64String(ebSerializer));
-				strRet += Convert.ToBase64String(ebSerializer);
+                byte[] nameHash = System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF7.GetBytes(strNameForEncoding));
+				w.WriteLine("0003000"+Convert.ToBase64String(nameHash));
+				strRet += Convert.ToBase64String(nameHash);
 				strGebDatum = strName = strVorname = "";
 				patCounter ++;
 				return strRet;
@@ -273,7 +273,7 @@ namespace KVDT
 		return strRet;
 	}
 
-		private void WriteField2(string strField, string strContent)
+		private void StorePraxisField(string strField, string strContent)
 		{
 			switch(strField)
 			{
@@ -301,25 +301,25 @@ namespace KVDT
 			Char[] line = new Char[128];
 			int len = r.ReadBlock(line, 0, 128);
 			rowCounter = 0;
-			UTF8Encoding sender = new UTF8Encoding();
-			String derStr;
-			string sLine;
-			string strJahr, strGebJahr, strQ;
+			UTF8Encoding utf8 = new UTF8Encoding();
+			String strLine;
+			string strType;
+			string strDatum, strGebJahr, strQ;
 			DateTime dt, dtVon = DateTime.Now, dtBis = new DateTime(1999,1,1);
 			while (len > 0)
 			{
-				derStr = sender.GetString(sender.GetBytes(line));
-				sLine = derStr.Substring(12, 3);
-				switch(sLine)
+				strLine = utf8.GetString(utf8.GetBytes(line));
+				strType = strLine.Substring(12, 3);
+				switch(strType)
 				{
 					case "000":
-						text = "Privat für "+derStr.Substring(0,6);
+						text = "Privat für "+strLine.Substring(0,6);
 						break;
 					case "700":
-						strJahr = derStr.Substring(15, 6);
-						dt =Convert.ToDateTime(strJahr.Substring(0, 2)+"."+
-							strJahr.Substring(2, 2)+"."+
-							strJahr.Substring(4));
+						strDatum = strLine.Substring(15, 6);
+						dt =Convert.ToDateTime(strDatum.Substring(0, 2)+"."+
+							strDatum.Substring(2, 2)+"."+
+							strDatum.Substring(4));
 						if (dt > dtBis)
 							dtBis = dt;
 						if (dt < dtVon)
@@ -350,18 +350,18 @@ namespace KVDT
 			StreamWriter w = new StreamWriter(fileText+".ano", false, r.CurrentEncoding);
 			Char[] line = new Char[128];
 			int len = r.ReadBlock(line, 0, 128);
-			UTF8Encoding sender = new UTF8Encoding();
-			String derStr;
+			UTF8Encoding utf8 = new UTF8Encoding();
+			String strLine;
 			int i;
-			string sLine;
+			string strType;
 			while (len > 0)
 			{
-				derStr = sender.GetString(sender.GetBytes(line));
-				sLine = derStr.Substring(12, 3);
-				switch(sLine)
+				strLine = utf8.GetString(utf8.GetBytes(line));
+				strType = strLine.Substring(12, 3);
+				switch(strType)
 				{
 					case "200":
-						parent.AddText(derStr.Substring(23, 101));
+						parent.AddText(strLine.Substring(23, 101));
 						for (i = 23; i < 101; i++)
 						{
 							line[i] = ' ';
@@ -406,7 +406,7 @@ namespace KVDT
 			int iLen = 0;
 			strGebDatum = strVorname = strName = "";
 			sLine = "";
-            while (ReadNextRecord2(r2, ref strField, ref strContent, ref iLen, ref sLine))
+            while (ReadNextRecord(r2, ref strField, ref strContent, ref iLen, ref sLine))
             {
                 if (strField == "0212")
                 {
@@ -450,7 +450,7 @@ namespace KVDT
 			System.Collections.ArrayList alLab = new System.Collections.ArrayList();
 			System.Collections.ArrayList alBer = new System.Collections.ArrayList();
 			sLine = "";
-            while (ReadNextRecord2(r2, ref strField, ref strContent, ref iLen, ref sLine))
+            while (ReadNextRecord(r2, ref strField, ref strContent, ref iLen, ref sLine))
             {
                 if (sLine.Trim() == "")
                     continue;
