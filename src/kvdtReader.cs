@@ -25,12 +25,11 @@ namespace KVDT
 		}
 		public bool GetKVDT(string txtFileName, ref string text)
 		{	
-			string fileText = txtFileName;
-			if (!fileText.ToUpper().EndsWith("CON") &&
-				!fileText.ToUpper().EndsWith("ANO")) return false;
-            FileStream fin = File.OpenRead(fileText);
+			if (!txtFileName.ToUpper().EndsWith("CON") &&
+				!txtFileName.ToUpper().EndsWith("ANO")) return false;
+            FileStream fin = File.OpenRead(txtFileName);
             StreamReader r;
-            if (!(new FileInfo(fileText)).Name.ToUpper().StartsWith("X"))
+            if (!(new FileInfo(txtFileName)).Name.ToUpper().StartsWith("X"))
                 r = new StreamReader(fin, Encoding.Default);
             else
                 r = new StreamReader(fin, Encoding.GetEncoding(850));
@@ -99,26 +98,24 @@ namespace KVDT
 		{
 			int numLines = 0;
 			rowCounter = 0;
-			string fileText = txtFileName;
-			if (!fileText.ToUpper().EndsWith("CON") &&
-				!fileText.ToUpper().EndsWith("ANN")) return 0;
+			if (!txtFileName.ToUpper().EndsWith("CON") &&
+				!txtFileName.ToUpper().EndsWith("ANN")) return 0;
 
-            FileStream fin = File.OpenRead(fileText);
-            FileInfo fi = new FileInfo(fileText);
+            FileStream fin = File.OpenRead(txtFileName);
+            FileInfo fi = new FileInfo(txtFileName);
 
-            StreamReader r = new StreamReader(fin, Encoding.Default);
-            StreamReader r2;
+            StreamReader r;
             if(!fi.Name.ToUpper().StartsWith("X"))
-                r2 = new StreamReader(fin, Encoding.Default);
+                r = new StreamReader(fin, Encoding.Default);
             else
-                r2 = new StreamReader(fin, Encoding.GetEncoding(850));
-			StreamWriter w = new StreamWriter(fileText+".ano", false, r2.CurrentEncoding);
+                r = new StreamReader(fin, Encoding.GetEncoding(850));
+			StreamWriter w = new StreamWriter(txtFileName+".ano", false, r.CurrentEncoding);
 
 			string strField = "", strContent = "", sLine;
 			int iLen = 0;
 			strGebDatum = strVorname = strName = "";
 			sLine = "";
-			while (ReadNextRecord(r2, ref strField, ref strContent, ref iLen, ref sLine))
+			while (ReadNextRecord(r, ref strField, ref strContent, ref iLen, ref sLine))
 			{
 				AnonymField(strField, ref strContent); // change content
 				string text;
@@ -129,7 +126,6 @@ namespace KVDT
 					parent.AddText(text);
 				}
 			}
-			r2.Close();
 			r.Close();
 			w.Close();
 			return numLines;
@@ -304,7 +300,7 @@ namespace KVDT
 			UTF8Encoding utf8 = new UTF8Encoding();
 			String strLine;
 			string strType;
-			string strDatum, strGebJahr, strQ;
+			string strDatum;
 			DateTime dt, dtVon = DateTime.Now, dtBis = new DateTime(1999,1,1);
 			while (len > 0)
 			{
@@ -334,10 +330,8 @@ namespace KVDT
 				len = r.ReadBlock(line, 0, 128);
 			}
 			r.Close();
-			strQ = text;
-			strGebJahr = strQ+" vom "+dtVon.ToString("dd.MM.yy")+"-"+
+			text += " vom "+dtVon.ToString("dd.MM.yy")+"-"+
 				dtBis.ToString("dd.MM.yy");
-			text = strGebJahr;
 			return true;
 		}
 
@@ -345,9 +339,8 @@ namespace KVDT
 		{
 			int numLines = 0;
 			rowCounter = 0;
-			string fileText = txtFileName;
-			StreamReader r = new StreamReader(File.OpenRead(fileText), Encoding.Default);
-			StreamWriter w = new StreamWriter(fileText+".ano", false, r.CurrentEncoding);
+			StreamReader r = new StreamReader(File.OpenRead(txtFileName), Encoding.Default);
+			StreamWriter w = new StreamWriter(txtFileName+".ano", false, r.CurrentEncoding);
 			Char[] line = new Char[128];
 			int len = r.ReadBlock(line, 0, 128);
 			UTF8Encoding utf8 = new UTF8Encoding();
@@ -390,23 +383,21 @@ namespace KVDT
 
 			int numLines = 0;
 			rowCounter = 0;
-			string fileText = txtFileName;
-			if (!fileText.ToUpper().EndsWith("CON") &&
-				!fileText.ToUpper().EndsWith("ANN")) return 0;
-            FileStream fin = File.OpenRead(fileText);
-            FileInfo fi = new FileInfo(fileText);
+			if (!txtFileName.ToUpper().EndsWith("CON") &&
+				!txtFileName.ToUpper().EndsWith("ANN")) return 0;
+            FileStream fin = File.OpenRead(txtFileName);
+            FileInfo fi = new FileInfo(txtFileName);
 
-            StreamReader r = new StreamReader(fin, Encoding.Default);
-            StreamReader r2;
+            StreamReader r;
             if(!fi.Name.ToUpper().StartsWith("X"))
-                r2 = new StreamReader(fin, Encoding.Default);
+                r = new StreamReader(fin, Encoding.Default);
             else
-                r2 = new StreamReader(fin, Encoding.GetEncoding(850));
+                r = new StreamReader(fin, Encoding.GetEncoding(850));
 			string strField = "", strContent = "", sLine;
 			int iLen = 0;
 			strGebDatum = strVorname = strName = "";
 			sLine = "";
-            while (ReadNextRecord(r2, ref strField, ref strContent, ref iLen, ref sLine))
+            while (ReadNextRecord(r, ref strField, ref strContent, ref iLen, ref sLine))
             {
                 if (strField == "0212")
                 {
@@ -415,7 +406,6 @@ namespace KVDT
                 }
                 if (strContent == "adt0") break;
             }
-			r2.Close();
 			r.Close();
 			return numLines;
 		}
@@ -424,23 +414,21 @@ namespace KVDT
 		{
 			int numLines = 0;
 			rowCounter = 0;
-			string fileText = txtFileName;
-			if (!fileText.ToUpper().EndsWith("CON") &&
-				!fileText.ToUpper().EndsWith("ANN")) return 0;
+			if (!txtFileName.ToUpper().EndsWith("CON") &&
+				!txtFileName.ToUpper().EndsWith("ANN")) return 0;
 
-            FileStream fin = System.IO.File.OpenRead(fileText);
-            FileInfo fi = new FileInfo(fileText);
+            FileStream fin = File.OpenRead(txtFileName);
+            FileInfo fi = new FileInfo(txtFileName);
 
             Encoding encLaptop = Encoding.GetEncoding("iso-8859-15");
 
-            StreamReader r = new StreamReader(fin, encLaptop);
-            StreamReader r2;
+            StreamReader r;
             if (!fi.Name.ToUpper().StartsWith("X"))
-                r2 = new StreamReader(fin, Encoding.Default);
+                r = new StreamReader(fin, Encoding.Default);
             else
-                r2 = new StreamReader(fin, encLaptop);
+                r = new StreamReader(fin, encLaptop);
 
-			StreamWriter w = new StreamWriter(fileText+"_"+strBSNR+".con",false,encLaptop);
+			StreamWriter w = new StreamWriter(txtFileName+"_"+strBSNR+".con",false,encLaptop);
 			string strField = "", strContent = "", sLine;
 			int iLen = 0;
 			strGebDatum = strVorname = strName = "";
@@ -450,7 +438,7 @@ namespace KVDT
 			System.Collections.ArrayList alLab = new System.Collections.ArrayList();
 			System.Collections.ArrayList alBer = new System.Collections.ArrayList();
 			sLine = "";
-            while (ReadNextRecord(r2, ref strField, ref strContent, ref iLen, ref sLine))
+            while (ReadNextRecord(r, ref strField, ref strContent, ref iLen, ref sLine))
             {
                 if (sLine.Trim() == "")
                     continue;
@@ -549,7 +537,6 @@ namespace KVDT
             // The trailer group after the last 8000 record is written as at each 8000 above.
             foreach (string s in alPat)
                 w.WriteLine(s);
-			r2.Close();
 			r.Close();
 			w.Close();
 			return numLines;
