@@ -173,19 +173,19 @@ namespace KVDT
 			if( go == false )
 				return;
 
-			CopyDelegate cd = new CopyDelegate(FindCon);
+			FindConDelegate findCon = new FindConDelegate(FindCon);
 			// Runs FindCon on a thread-pool thread. The AsyncWait callback is empty, so FindCon's
 			// result is never collected.
-			cd.BeginInvoke( new AsyncCallback( AsyncWait ), null );
+			findCon.BeginInvoke( new AsyncCallback( AsyncWait ), null );
 		}
 
-		private delegate void AddNodeDelegate( string strMessage );
+		private delegate void TextDelegate( string strMessage );
 		private void AddText( string text )
 		{
 			textBox1.Text = text;
 		}
 
-		private delegate bool CopyDelegate();
+		private delegate bool FindConDelegate();
 		/// <summary>
 		/// bStopp is checked between drives, directories and files, so Stopp takes effect at the
 		/// next such step rather than at once.
@@ -220,8 +220,7 @@ namespace KVDT
 					// until the UI thread has run the update.
 					if( textBox1.InvokeRequired )
 					{
-						AddNodeDelegate cd = new AddNodeDelegate(AddText);
-						this.Invoke(cd, new object[]{dir});
+						this.Invoke(new TextDelegate(AddText), new object[]{dir});
 					}
 					else
 					{
@@ -246,8 +245,7 @@ namespace KVDT
 											AddNode( f );
 										else
 										{
-											AddNodeDelegate cd = new AddNodeDelegate(AddNode);
-											this.Invoke(cd, new object[]{f});
+											this.Invoke(new TextDelegate(AddNode), new object[]{f});
 										}
 									}
 								}
@@ -268,8 +266,7 @@ namespace KVDT
 											AddNode( f );
 										else
 										{
-											AddNodeDelegate cd = new AddNodeDelegate(AddNode);
-											this.Invoke(cd, new object[]{f});
+											this.Invoke(new TextDelegate(AddNode), new object[]{f});
 										}
 									}
 								}
