@@ -114,25 +114,19 @@ namespace KVDT
 			p.strQuartal = strQuartal;
 			p.strAerzte = strAerzte;
 			p.strHPG = strHPG;
-			p.strPraxisArt = strPraxisArt;
 			p.strHPGText = strHPGText;
 			p.intFachgruppen = intFachgruppen;
 
-			string t;
 			foreach( object o in hpgs )
 			{
 				// Any non-string entry in the list makes this cast throw InvalidCastException.
-				t = (string)o;
-				p.hpgs.Add( t );
+				p.hpgs.Add( (string)o );
 			}
 
 			foreach( object o in vbs )
 			{
-				t = (string)o;
-				p.vbs.Add( t );
+				p.vbs.Add( (string)o );
 			}
-
-			p.intAufschlag = intAufschlag;
 		}
 	}
 }
