@@ -334,17 +334,16 @@ namespace KVDT
         /// </summary>
         private void PositionCard()
         {
-            int margin = CardMargin;
-            int width = _contentPanel.ClientSize.Width - margin * 2;
+            int width = _contentPanel.ClientSize.Width - CardMargin * 2;
             // +8: intentional overlap with the footer
-            int height = _contentPanel.ClientSize.Height - margin * 2 + 8;
+            int height = _contentPanel.ClientSize.Height - CardMargin * 2 + 8;
 
             // This runs before the first layout too, when the panel can still be 0×0; a
             // non-positive size is skipped and the card keeps its old bounds.
             if (width <= 0 || height <= 0) return;
             // Raising the card by 4 and adding 8 to its height lets its lower edge reach past the
             // content area, which is the overlap with the footer.
-            _card.Location = new Point(margin, margin - 4);
+            _card.Location = new Point(CardMargin, CardMargin - 4);
             _card.Size = new Size(width, height);
         }
 
